@@ -359,7 +359,7 @@ namespace Obremex.LiveUpdate
                 while (true)
                 {
                     if (this.CancelDownload == true)
-                        break;
+                        return false;
                     //下载，一次都是10KB
                     n = srmReadData.Read(buffer, 0, 10240);
                     mStream.Write(buffer, 0, n);
