@@ -452,8 +452,8 @@ namespace Obremex.LiveUpdate
                 if (this.UpdateFiles())
                 {
                     this.UpdateLocalVersionList();
-                    Status = UpdateStatus.Successed;
                     CurrentProcessMessage = "更新成功,请重新进入游戏";
+                    Status = UpdateStatus.Successed;
                 }
                 else
                 {
