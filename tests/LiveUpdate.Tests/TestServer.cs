@@ -7,13 +7,14 @@ using System.Threading;
 namespace LiveUpdate.Tests
 {
     // The update server in tests: serves Files by path on 127.0.0.1, 404 for any other path,
-    // and records every requested path.
+    // records every requested path and, before answering, hands it to OnRequest.
     internal class TestServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
         public readonly List<string> Requests = new List<string>();
         public readonly string Url = "http://127.0.0.1:" + FreePort() + "/";
+        public Action<string> OnRequest;
 
         public TestServer()
         {
@@ -40,6 +41,8 @@ namespace LiveUpdate.Tests
                 catch (Exception) { return; }
                 string path = context.Request.Url.AbsolutePath;
                 lock (this.Requests) this.Requests.Add(path);
+                if (this.OnRequest != null)
+                    this.OnRequest(path);
                 byte[] body;
                 if (this.Files.TryGetValue(path, out body))
                     context.Response.OutputStream.Write(body, 0, body.Length);

@@ -159,20 +159,27 @@ namespace LiveUpdate.Tests
         }
 
         [Fact]
-        public void ACancelledDownloadKeepsTheOldFileAndListAndFails()
+        public void ACancelledDownloadKeepsTheOldFileAndListAndFailsAndTheNextUpdateRuns()
         {
             string localList = this.Entity("a.txt", "a", 1);
             this.server.Files["/a"] = Encoding.ASCII.GetBytes("a v2");
             Directory.CreateDirectory(this.Local(null));
             System.IO.File.WriteAllText(this.Local("a.txt"), "a v1");
             RequestHelper helper = this.Prepare(localList, this.Entity("a.txt", "a", 2));
+            // Cancel while the file's download is under way, as the window's Cancel does.
+            this.server.OnRequest = path => { if (path == "/a") helper.CancelDownload = true; };
 
-            helper.CancelDownload = true;
             helper.LaunchTask();
 
             Assert.Equal(UpdateStatus.Failed, WaitForEnd(helper));
             Assert.Equal("a v1", System.IO.File.ReadAllText(this.Local("a.txt")));
             Assert.Equal(localList, Gbk.GetString(System.IO.File.ReadAllBytes(this.LocalList)));
+
+            this.server.OnRequest = null;
+            helper.LaunchTask();
+
+            Assert.Equal(UpdateStatus.Successed, WaitForEnd(helper));
+            Assert.Equal("a v2", System.IO.File.ReadAllText(this.Local("a.txt")));
         }
 
         [Fact]

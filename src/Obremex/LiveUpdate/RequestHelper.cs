@@ -49,6 +49,7 @@ namespace Obremex.LiveUpdate
         {
             this.Status = UpdateStatus.None;
             this.CurrentProcessMessage = "";
+            this.CancelDownload = false;
 
             int iTimeOut = 0;
             string sTimeOut = Obremex.CommonLib.App.Global.config.getValue("TimethreadCheckSleepmsNum");
