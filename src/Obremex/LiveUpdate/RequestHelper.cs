@@ -56,7 +56,7 @@ namespace Obremex.LiveUpdate
             iTimeOut = string.IsNullOrEmpty(sTimeOut) ? 1000 : int.Parse(sTimeOut);
 
             this.mtmExecute.ChangeSleepTimeOut(iTimeOut);
-            this.mtmExecute.AddThread(new ExecuteCallbackFunction(this.execute_task), null, 1, (EventCallbackFunction)null, (object)null);
+            this.mtmExecute.AddThread(new ExecuteCallbackFunction(this.execute_task), null, 1, null, null);
             this.mtmExecute.Start();
 
             this.EnableRunTask = true;
