@@ -199,9 +199,9 @@ namespace Obremex.LiveUpdate
             string sContent = File.readEntireFileContent(this.LocalVersionListFilepath);
             MatchCollection mc = RegexHelper.Match(sContent, @"<entity>([\w\W]*?)</entity>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             string sSingle, name, localFolder, serverUrl, LocalVersion;
-            foreach (Match item2 in mc)
+            foreach (Match match in mc)
             {
-                sSingle = item2.Value;
+                sSingle = match.Value;
                 name = RegexHelper.MatchOnceMultiLine(sSingle, @"<name>([\w\W]*?)</name>");
                 localFolder = RegexHelper.MatchOnceMultiLine(sSingle, @"<localFolder>([\w\W]*?)</localFolder>");
                 serverUrl = RegexHelper.MatchOnceMultiLine(sSingle, @"<serverUrl>([\w\W]*?)</serverUrl>");
@@ -232,9 +232,9 @@ namespace Obremex.LiveUpdate
                     RegexOptions.IgnoreCase | RegexOptions.Singleline);
             string sSingle, name, localFolder, serverUrl, serverVersion;
             bool bFind;
-            foreach (Match item2 in mc)
+            foreach (Match match in mc)
             {
-                sSingle = item2.Value;
+                sSingle = match.Value;
                 name = RegexHelper.MatchOnceMultiLine(sSingle, @"<name>([\w\W]*?)</name>");
                 localFolder = RegexHelper.MatchOnceMultiLine(sSingle, @"<localFolder>([\w\W]*?)</localFolder>");
                 serverUrl = RegexHelper.MatchOnceMultiLine(sSingle, @"<serverUrl>([\w\W]*?)</serverUrl>");
