@@ -362,7 +362,7 @@ namespace Obremex.LiveUpdate
                     if (this.CancelDownload == true)
                         return false;
                     //下载，一次都是10KB
-                    n = srmReadData.Read(buffer, 0, 10240);
+                    n = srmReadData.Read(buffer, 0, buffer.Length);
                     mStream.Write(buffer, 0, n);
                     if (n <= 0)
                         break;
